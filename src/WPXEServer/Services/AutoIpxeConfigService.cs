@@ -94,7 +94,7 @@ namespace WPXEServer.Services
 
                 // Fixes letter-case sensitive input/servers
                 string folderName = GetFolderCase(_imagePath, defaultFolder);
-                string folderPath = Path.Combine(_imagePath, folderName);
+                string folderPath = Path.Combine(_imagePath, folderName == string.Empty ? defaultFolder : folderName);
 
                 if (Directory.Exists(folderPath))
                 {
