@@ -50,9 +50,9 @@ namespace Tftp.Net
                 var packet = received.Buffer;
                 // A read request is the opcode, then the file name and the mode, each ending in a zero byte;
                 // options after the mode are ignored.
-                var nameEnd = Array.IndexOf(packet, (byte)0, 2);
-                if (packet.Length < 4 || packet[0] != 0 || packet[1] != TftpOpcode.ReadRequest
-                    || nameEnd < 0 || Array.IndexOf(packet, (byte)0, nameEnd + 1) < 0)
+                var nameEnd = packet.Length < 4 ? -1 : Array.IndexOf(packet, (byte)0, 2);
+                if (nameEnd < 0 || packet[0] != 0 || packet[1] != TftpOpcode.ReadRequest
+                    || Array.IndexOf(packet, (byte)0, nameEnd + 1) < 0)
                 {
                     OnError?.Invoke(new TftpTransferError($"Unexpected packet of {packet.Length} bytes from {received.RemoteEndPoint}, not a read request"));
                     continue;
