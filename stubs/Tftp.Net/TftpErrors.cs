@@ -7,22 +7,22 @@ namespace Tftp.Net
     /// </summary>
     public class TftpErrorPacket
     {
+        private readonly ushort _errorCode;
+        private readonly string _errorMessage;
+
         public TftpErrorPacket(ushort errorCode, string errorMessage)
         {
-            ErrorCode = errorCode;
-            ErrorMessage = errorMessage;
+            _errorCode = errorCode;
+            _errorMessage = errorMessage;
         }
-
-        public ushort ErrorCode { get; }
-        public string ErrorMessage { get; }
 
         internal byte[] ToBytes()
         {
-            var message = System.Text.Encoding.ASCII.GetBytes(ErrorMessage);
+            var message = System.Text.Encoding.ASCII.GetBytes(_errorMessage);
             var packet = new byte[5 + message.Length];
             packet[1] = TftpOpcode.Error;
-            packet[2] = (byte)(ErrorCode >> 8);
-            packet[3] = (byte)ErrorCode;
+            packet[2] = (byte)(_errorCode >> 8);
+            packet[3] = (byte)_errorCode;
             message.CopyTo(packet, 4);
             return packet;
         }
