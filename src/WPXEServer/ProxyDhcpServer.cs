@@ -53,7 +53,15 @@ namespace WPXEServer
             _autoexec = Encoding.ASCII.GetBytes($"http://{serverIpString}:{httpPort}/iPXE/autoexec-legacy.ipxe");
 
             _udpClient67 = new UdpClient(new IPEndPoint(IPAddress.Any, 67));
-            _udpClient4011 = new UdpClient(new IPEndPoint(IPAddress.Any, 4011));
+            try
+            {
+                _udpClient4011 = new UdpClient(new IPEndPoint(IPAddress.Any, 4011));
+            }
+            catch
+            {
+                _udpClient67.Dispose();
+                throw;
+            }
         }
 
         public async Task ListenDhcpAsync(CancellationToken stoppingToken)
@@ -98,14 +106,14 @@ namespace WPXEServer
             {
                 await foreach (var (remoteEndPoint, buffer, port) in _queue.Reader.ReadAllAsync(stoppingToken))
                 {
-                    if (buffer[0] != 1)
+                    if (buffer.Length == 0 || buffer[0] != 1)
                     {
                         _logger.LogDebug("Skipping non-BOOTREQUEST");
                         continue;
                     }
 
                     var msgTypeOffset = FindOption(buffer, 53);
-                    if (msgTypeOffset < 0)
+                    if (msgTypeOffset < 0 || buffer[msgTypeOffset + 1] == 0)
                     {
                         _logger.LogInformation("No DHCP Message Type found");
                         continue;
@@ -180,7 +188,7 @@ namespace WPXEServer
             {
                 var ack = BuildProxyAck(request, bootFile, addNullTerminator);
 
-                // Send directly back to client's IP on port 4011
+                // Send directly back to client's IP on the port it sent from
                 var ipBytes = new byte[4];
                 Array.Copy(request, 12, ipBytes, 0, 4);
                 var clientAddress = new IPAddress(ipBytes);
@@ -190,10 +198,10 @@ namespace WPXEServer
                     return;
                 }
 
-                var destEp = new IPEndPoint(clientAddress, 4011);
+                var destEp = new IPEndPoint(clientAddress, remoteEndPoint.Port);
                 await _udpClient4011.SendAsync(ack, ack.Length, destEp);
 
-                _logger.LogInformation("MAC:{mac} -> Proxy ACK sent to {ip}:4011", clientMac, clientAddress);
+                _logger.LogInformation("MAC:{mac} -> Proxy ACK sent to {ip}:{port}", clientMac, clientAddress, remoteEndPoint.Port);
             }
             catch (Exception ex)
             {
@@ -386,6 +394,10 @@ namespace WPXEServer
                 if (b == 255 || idx >= packet.Length)
                 {
                     break;
+                }
+                if (b == 0)
+                {
+                    continue;
                 }
                 var len = packet[idx++];
                 if (idx + len > packet.Length)

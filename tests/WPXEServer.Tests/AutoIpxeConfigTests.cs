@@ -85,15 +85,18 @@ namespace WPXEServer.Tests
         }
 
         [Fact]
-        public async Task WinPeImage_TakesItsExtraFiles()
+        public async Task WinPeImage_TakesItsExtraFilesAndBootFilesInTheirCase()
         {
-            Image("PE", "sources/boot.wim", "boot/bcd", "boot/boot.sdi", "extrafiles/startnet.cmd");
+            Image("PE", "sources/Boot.wim", "boot/BCD", "boot/Boot.SDI", "extrafiles/startnet.cmd");
 
             await StartServiceAsync();
 
             foreach (var script in Scripts())
             {
                 Assert.Contains("initrd http://127.0.0.1:8080/images/PE/extrafiles/startnet.cmd", script);
+                Assert.Contains("/images/PE/boot/BCD BCD || goto failed", script);
+                Assert.Contains("/images/PE/boot/Boot.SDI boot.sdi || goto failed", script);
+                Assert.Contains("/images/PE/sources/Boot.wim boot.wim || goto failed", script);
                 Assert.DoesNotContain("wpxe", script);
             }
         }

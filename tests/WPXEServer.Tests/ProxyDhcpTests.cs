@@ -50,15 +50,21 @@ namespace WPXEServer.Tests
         }
 
         [Fact]
-        public async Task NonPxeDiscoverIsIgnoredAndRequestGetsAckOn4011()
+        public async Task EmptyTruncatedAndNonPxePacketsAreIgnoredAndRequestGetsAckAtItsPort()
         {
+            using var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            byte[] truncated = [.. Packet(1, 1, IPAddress.Any, []).AsSpan(0, 240), 53, 0];
+            await client.SendAsync(Array.Empty<byte>(), new IPEndPoint(IPAddress.Loopback, 67));
+            await client.SendAsync(truncated, new IPEndPoint(IPAddress.Loopback, 67));
             var other = Packet(1, 1, IPAddress.Any, [Option(60, "MSFT 5.0"u8.ToArray())]);
             Assert.Null(await DiscoverAsync(other, TimeSpan.FromSeconds(1)));
 
-            using var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             var request = Packet(3, 2, IPAddress.Loopback, [Option(60, Encoding.ASCII.GetBytes(PxeVendorClass))]);
             await client.SendAsync(request, new IPEndPoint(IPAddress.Loopback, 4011));
-            await _program.WaitForOutput("Proxy ACK sent to 127.0.0.1:4011");
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            var ack = (await client.ReceiveAsync(timeout.Token)).Buffer;
+            Assert.Equal([5], ReadOptions(ack)[53]);
+            Assert.Equal(request.AsSpan(4, 4).ToArray(), ack.AsSpan(4, 4).ToArray());
         }
 
         /// <summary>Sends a DISCOVER to port 67 and waits for the OFFER with its xid on port 68.</summary>

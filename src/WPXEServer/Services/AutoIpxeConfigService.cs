@@ -148,6 +148,10 @@ namespace WPXEServer.Services
                 ipxeList.Add(BootMenuLinuxAutoexec(folderName, imageId));
             }
 
+            // Images whose boot files are missing get no entry, so the menu lists only those it can boot
+            windowsImages.RemoveAll(image => !ipxeList.Any(entry => entry.FirstOrDefault() == $":boot{image.id}"));
+            linuxImages.RemoveAll(image => !ipxeList.Any(entry => entry.FirstOrDefault() == $":boot{image.id}"));
+
             var efiAutoexec = BootMenuEfiAutoexec(windowsImages, linuxImages, ipxeList);
             var legacyAutoexec = BootMenuLegacyAutoexec(windowsImages, linuxImages, ipxeList);
 
@@ -921,8 +925,16 @@ namespace WPXEServer.Services
 
         private void BuildDefaultIpxe(string fullIp, string[] extraFiles, string safeFolder, string bootFolder, string sourcesFolder)
         {
-            string[] efiAutoexec = EfiAutoexec(fullIp, extraFiles, safeFolder, bootFolder, sourcesFolder);
-            string[] legacyAutoexec = LegacyAutoexec(fullIp, extraFiles, safeFolder, bootFolder, sourcesFolder);
+            // Fixes letter-case sensitive servers, as the boot menu does; a missing file keeps its usual name
+            string folderPath = Path.Combine(_imagePath, Uri.UnescapeDataString(safeFolder));
+            string FileCase(string folder, string fileName) =>
+                Uri.EscapeDataString(GetFileCase(Path.Combine(folderPath, folder), fileName) is { Length: > 0 } name ? name : fileName);
+            string bcd = FileCase(bootFolder, "bcd");
+            string sdi = FileCase(bootFolder, "boot.sdi");
+            string wim = FileCase(sourcesFolder, "boot.wim");
+
+            string[] efiAutoexec = EfiAutoexec(fullIp, extraFiles, safeFolder, bootFolder, sourcesFolder, bcd, sdi, wim);
+            string[] legacyAutoexec = LegacyAutoexec(fullIp, extraFiles, safeFolder, bootFolder, sourcesFolder, bcd, sdi, wim);
 
             GenerateAutoexec(efiAutoexec, legacyAutoexec);
         }
@@ -961,7 +973,7 @@ namespace WPXEServer.Services
             }
         }
 
-        private static string[] EfiAutoexec(string fullIp, string[] extraFiles, string safeFolder, string bootFolder, string sourcesFolder)
+        private static string[] EfiAutoexec(string fullIp, string[] extraFiles, string safeFolder, string bootFolder, string sourcesFolder, string bcd, string sdi, string wim)
         {
             var lines = new List<string>
             {
@@ -977,9 +989,9 @@ namespace WPXEServer.Services
             };
 
             lines.AddRange(extraFiles);
-            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{bootFolder}/bcd BCD || goto failed");
-            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{bootFolder}/boot.sdi boot.sdi || goto failed");
-            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{sourcesFolder}/boot.wim boot.wim || goto failed");
+            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{bootFolder}/{bcd} BCD || goto failed");
+            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{bootFolder}/{sdi} boot.sdi || goto failed");
+            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{sourcesFolder}/{wim} boot.wim || goto failed");
             lines.Add("boot || goto failed");
             lines.Add("");
             lines.Add(":dhcp_failed");
@@ -997,7 +1009,7 @@ namespace WPXEServer.Services
             return [.. lines];
         }
 
-        private static string[] LegacyAutoexec(string fullIp, string[] extraFiles, string safeFolder, string bootFolder, string sourcesFolder)
+        private static string[] LegacyAutoexec(string fullIp, string[] extraFiles, string safeFolder, string bootFolder, string sourcesFolder, string bcd, string sdi, string wim)
         {
             var lines = new List<string>
             {
@@ -1009,9 +1021,9 @@ namespace WPXEServer.Services
             };
 
             lines.AddRange(extraFiles);
-            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{bootFolder}/bcd BCD || goto failed");
-            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{bootFolder}/boot.sdi boot.sdi || goto failed");
-            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{sourcesFolder}/boot.wim boot.wim || goto failed");
+            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{bootFolder}/{bcd} BCD || goto failed");
+            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{bootFolder}/{sdi} boot.sdi || goto failed");
+            lines.Add($"initrd http://{fullIp}/images/{safeFolder}/{sourcesFolder}/{wim} boot.wim || goto failed");
             lines.Add("boot || goto failed");
             lines.Add("");
             lines.Add(":failed");
