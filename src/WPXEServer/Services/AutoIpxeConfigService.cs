@@ -149,8 +149,9 @@ namespace WPXEServer.Services
             }
 
             // Images whose boot files are missing get no entry, so the menu lists only those it can boot
-            windowsImages.RemoveAll(image => !ipxeList.Any(entry => entry.FirstOrDefault() == $":boot{image.id}"));
-            linuxImages.RemoveAll(image => !ipxeList.Any(entry => entry.FirstOrDefault() == $":boot{image.id}"));
+            var labels = ipxeList.Select(entry => entry.FirstOrDefault()).ToHashSet();
+            windowsImages.RemoveAll(image => !labels.Contains($":boot{image.id}"));
+            linuxImages.RemoveAll(image => !labels.Contains($":boot{image.id}"));
 
             var efiAutoexec = BootMenuEfiAutoexec(windowsImages, linuxImages, ipxeList);
             var legacyAutoexec = BootMenuLegacyAutoexec(windowsImages, linuxImages, ipxeList);
