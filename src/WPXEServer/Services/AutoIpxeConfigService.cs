@@ -15,7 +15,7 @@ namespace WPXEServer.Services
     {
         private readonly IOptionsMonitor<ServerSettings> _settings;
         private readonly IOptionsMonitor<BootSettings> _bootSettings;
-        private readonly IOptionsMonitor<PathOverrides> _pathOverrrides;
+        private readonly IOptionsMonitor<PathOverrides> _pathOverrides;
         private readonly ILogger _logger;
         private readonly string _rootPath;
         private readonly string _imagePath;
@@ -25,22 +25,22 @@ namespace WPXEServer.Services
         public AutoIpxeConfigService(
             IOptionsMonitor<ServerSettings> settings,
             IOptionsMonitor<BootSettings> bootSettings,
-            IOptionsMonitor<PathOverrides> pathOverrrides,
+            IOptionsMonitor<PathOverrides> pathOverrides,
             ILogger<AutoIpxeConfigService> logger)
         {
             _settings = settings;
             _bootSettings = bootSettings;
-            _pathOverrrides = pathOverrrides;
+            _pathOverrides = pathOverrides;
             _logger = logger;
 
-            _rootPath = _pathOverrrides.CurrentValue.WebRootPath == "wwwroot"
+            _rootPath = _pathOverrides.CurrentValue.WebRootPath == "wwwroot"
                 ? Path.Combine(AppContext.BaseDirectory, "wwwroot")
-                : _pathOverrrides.CurrentValue.WebRootPath;
+                : _pathOverrides.CurrentValue.WebRootPath;
 
             _imagePath = Path.Combine(_rootPath, "images");
-            var share = _pathOverrrides.CurrentValue.WebRootPath == "wwwroot" || string.IsNullOrWhiteSpace(_pathOverrrides.CurrentValue.NetworkSharePath)
+            var share = _pathOverrides.CurrentValue.WebRootPath == "wwwroot" || string.IsNullOrWhiteSpace(_pathOverrides.CurrentValue.NetworkSharePath)
                 ? $@"\\{_settings.CurrentValue.ServerIP}\images"
-                : _pathOverrrides.CurrentValue.NetworkSharePath;
+                : _pathOverrides.CurrentValue.NetworkSharePath;
             _windowsSharePath = share.Replace('/', '\\');
         }
 
@@ -956,7 +956,7 @@ namespace WPXEServer.Services
                 File.WriteAllText(efiFile, efi);
                 File.WriteAllText(legacyFile, leg);
 
-                if (_pathOverrrides.CurrentValue.WebRootPath == "wwwroot")
+                if (_pathOverrides.CurrentValue.WebRootPath == "wwwroot")
                 {
                     _logger.LogInformation("Using default WebRoot: {RootPath}", Path.GetFullPath(_rootPath));
                 }
