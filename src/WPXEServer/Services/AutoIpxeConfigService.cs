@@ -501,7 +501,7 @@ namespace WPXEServer.Services
             GenerateAutoexec(efiAutoexec, legacyAutoexec);
         }
 
-        // Iventry for boot menu
+        // Boot menu
         private static string[] BootMenuEfiAutoexec(
             List<(string folderName, int id)> windowsImages,
             List<(string folderName, int id)> linuxImages,
@@ -649,7 +649,7 @@ namespace WPXEServer.Services
             }
         }
 
-        // iventry boot menu for Windows
+        // Boot menu entry for Windows
         private string[] BootMenuWindowsAutoexec(string folderName, int id)
         {
             string folderPath = Path.Combine(_imagePath, folderName);
@@ -665,9 +665,9 @@ namespace WPXEServer.Services
             string sourcesPath = Path.Combine(folderPath, sources);
             string bootPath = Path.Combine(folderPath, boot);
 
-            string install = GetFileCase(sourcesPath, "install.esd");
+            string installEsd = GetFileCase(sourcesPath, "install.esd");
             string installWim = GetFileCase(sourcesPath, "install.wim");
-            bool hasInstallEsd = !string.IsNullOrWhiteSpace(install);
+            bool hasInstallEsd = !string.IsNullOrWhiteSpace(installEsd);
             bool hasInstallWim = !string.IsNullOrWhiteSpace(installWim);
 
             string bcd = GetFileCase(bootPath, "bcd");
@@ -690,7 +690,6 @@ namespace WPXEServer.Services
             string[] extraFiles;
             if (hasInstallEsd || hasInstallWim)
             {
-                string install2 = hasInstallEsd ? install : installWim;
                 extraFiles =
                 [
                     $"initrd http://{fullIp}/images/{safeFolder}/wpxe/winpeshl.ini || goto failed",
@@ -698,7 +697,7 @@ namespace WPXEServer.Services
                 ];
                 try
                 {
-                    BuildWpxe(folderName, install2);
+                    BuildWpxe(folderName, hasInstallEsd ? installEsd : installWim);
                 }
                 catch (Exception ex)
                 {
@@ -750,15 +749,14 @@ namespace WPXEServer.Services
             }
 
             string sourcesFolder = Path.Combine(folderPath, sources);
-            string install = GetFileCase(sourcesFolder, "install.esd");
+            string installEsd = GetFileCase(sourcesFolder, "install.esd");
             string installWim = GetFileCase(sourcesFolder, "install.wim");
-            bool hasInstallEsd = !string.IsNullOrWhiteSpace(install);
+            bool hasInstallEsd = !string.IsNullOrWhiteSpace(installEsd);
             bool hasInstallWim = !string.IsNullOrWhiteSpace(installWim);
 
             if (hasInstallEsd || hasInstallWim)
             {
-                string install2 = hasInstallEsd ? install : installWim;
-                SetDefaultWindowsInstall(folderName, install2, boot, sources);
+                SetDefaultWindowsInstall(folderName, hasInstallEsd ? installEsd : installWim, boot, sources);
             }
             else
             {
@@ -968,9 +966,9 @@ namespace WPXEServer.Services
                 _logger.LogInformation("Using Windows network share path: {WindowsPath}", _windowsSharePath);
                 _logger.LogInformation("Generated autoexec.ipxe/autoexec-legacy.ipxe at {Path}.", absolutePath);
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                _logger.LogError(e1, "Failed to generate autoexec.ipxe/autoexec-legacy.ipxe");
+                _logger.LogError(ex, "Failed to generate autoexec.ipxe/autoexec-legacy.ipxe");
             }
         }
 
