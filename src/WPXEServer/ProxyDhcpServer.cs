@@ -33,8 +33,8 @@ namespace WPXEServer
         private const string DhcpDiscover = "DISCOVER";
         private const string DhcpRequest = "REQUEST";
 
-        private readonly global::System.Threading.Channels.Channel<(IPEndPoint RemoteEndPoint, byte[] Buffer, int Port)> _queue =
-            global::System.Threading.Channels.Channel.CreateUnbounded<(IPEndPoint, byte[], int)>();
+        private readonly Channel<(IPEndPoint RemoteEndPoint, byte[] Buffer, int Port)> _queue =
+            Channel.CreateUnbounded<(IPEndPoint, byte[], int)>();
 
         public ProxyDhcpServer(
             IOptionsMonitor<ServerSettings> options,
@@ -172,7 +172,7 @@ namespace WPXEServer
                 var offer = BuildProxyOffer(request, bootFile, addNullTerminator);
 
                 var destEp = new IPEndPoint(IPAddress.Broadcast, 68);
-                var bytesSent = await _udpClient67.SendAsync(offer, offer.Length, destEp);
+                await _udpClient67.SendAsync(offer, offer.Length, destEp);
 
                 _logger.LogInformation("MAC:{mac} -> Proxy OFFER sent to broadcast:68", clientMac);
             }
@@ -193,7 +193,7 @@ namespace WPXEServer
                 Array.Copy(request, 12, ipBytes, 0, 4);
                 var clientAddress = new IPAddress(ipBytes);
 
-                if (clientAddress == null || clientAddress.Equals(IPAddress.Any))
+                if (clientAddress.Equals(IPAddress.Any))
                 {
                     return;
                 }
@@ -212,7 +212,6 @@ namespace WPXEServer
         private byte[] BuildProxyOffer(byte[] request, byte[] bootFile, bool addNullTerminator)
         {
             var response = new byte[1024];
-            Array.Clear(response, 0, response.Length);
 
             response[0] = 2; // BOOTREPLY
             Array.Copy(request, 1, response, 1, 9);
@@ -235,11 +234,10 @@ namespace WPXEServer
             response[239] = 0x63;
 
             var idx = 240;
-            var serverIp = _serverIpByte;
 
             response[idx++] = 53; response[idx++] = 1; response[idx++] = 2; // OFFER
             response[idx++] = 54; response[idx++] = 4;
-            Array.Copy(serverIp, 0, response, idx, 4); idx += 4;
+            Array.Copy(_serverIpByte, 0, response, idx, 4); idx += 4;
 
             response[idx++] = 60; response[idx++] = 9;
             Array.Copy(Encoding.ASCII.GetBytes(PxeClientIdentifier), 0, response, idx, 9); idx += 9;
@@ -271,7 +269,6 @@ namespace WPXEServer
         private byte[] BuildProxyAck(byte[] request, byte[] bootFile, bool addNullTerminator)
         {
             var response = new byte[1024];
-            Array.Clear(response, 0, response.Length);
 
             response[0] = 2; // BOOTREPLY
             Array.Copy(request, 1, response, 1, 9);
@@ -296,9 +293,8 @@ namespace WPXEServer
             var idx = 240;
 
             response[idx++] = 53; response[idx++] = 1; response[idx++] = 5; // ACK
-            var serverIp = _serverIpByte;
             response[idx++] = 54; response[idx++] = 4;
-            Array.Copy(serverIp, 0, response, idx, 4); idx += 4;
+            Array.Copy(_serverIpByte, 0, response, idx, 4); idx += 4;
 
             var vendorClassBytes = Encoding.ASCII.GetBytes(PxeClientIdentifier);
             response[idx++] = 60; response[idx++] = (byte)vendorClassBytes.Length;
