@@ -126,12 +126,12 @@ namespace WPXEServer
                         continue;
                     }
 
-                    var arch = GetClientArchitecture93(buffer);
+                    var arch = GetClientArchitecture(buffer);
                     var isLegacy = arch == 0;
-                    var vendorClass = VendorClass(buffer);
-                    var userClass = UserClass(buffer);
+                    var isPxeClient = IsPxeClient(buffer);
+                    var isIpxe = IsIpxeClient(buffer);
 
-                    if (!vendorClass && !userClass || (userClass && !isLegacy))
+                    if (!isPxeClient && !isIpxe || (isIpxe && !isLegacy))
                     {
                         _logger.LogDebug("Non-PXE request, ignoring");
                         continue;
@@ -139,13 +139,13 @@ namespace WPXEServer
 
                     var clientMac = BitConverter.ToString(buffer, 28, 6);
                     var archStr = isLegacy ? LegacyArchIdentifier : EfiArchIdentifier;
-                    var clientStr = userClass ? "PXEClient (iPXE)" : PxeClientIdentifier;
+                    var clientStr = isIpxe ? "PXEClient (iPXE)" : PxeClientIdentifier;
                     var msgTypeStr = msgType == 1 ? DhcpDiscover : DhcpRequest;
 
                     _logger.LogInformation("MAC:{mac} -> {clientStr} detected ({archStr}, Type {msgType}) on Port {port}",
                         clientMac, clientStr, archStr, msgTypeStr, port);
 
-                    var bootFile = GetBootFile(isLegacy, userClass);
+                    var bootFile = GetBootFile(isLegacy, isIpxe);
                     var addNullTerminator = _options.CurrentValue.AddNullTerminatorToBootfile;
 
                     if (msgType == 1)
@@ -325,7 +325,7 @@ namespace WPXEServer
             return response.Take(Math.Max(idx, 300)).ToArray();
         }
 
-        private static ushort GetClientArchitecture93(byte[] request)
+        private static ushort GetClientArchitecture(byte[] request)
         {
             var optOffset = FindOption(request, 93);
             if (optOffset < 0 || optOffset + 4 > request.Length)
@@ -357,7 +357,7 @@ namespace WPXEServer
             return isIpxe ? _autoexec : _bootLegacy;
         }
 
-        private static bool VendorClass(byte[] request)
+        private static bool IsPxeClient(byte[] request)
         {
             var optOffset = FindOption(request, 60);
             if (optOffset != -1)
@@ -369,7 +369,7 @@ namespace WPXEServer
             return false;
         }
 
-        private static bool UserClass(byte[] request)
+        private static bool IsIpxeClient(byte[] request)
         {
             var optOffset = FindOption(request, 77);
             if (optOffset != -1)
