@@ -1,15 +1,17 @@
+using System.Runtime.InteropServices;
+using Microsoft.Extensions.Logging.Console;
 using WPXEServer;
-using Models = WPXEServer.Models;
-using Services = WPXEServer.Services;
-using Logging = WPXEServer.Logging;
+using WPXEServer.Logging;
+using WPXEServer.Models;
+using WPXEServer.Services;
 
 public class Program
 {
-    [global::System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+    [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern nint GetStdHandle(int nStdHandle);
-    [global::System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    [DllImport("kernel32.dll")]
     internal static extern bool GetConsoleMode(nint hConsoleHandle, out uint lpMode);
-    [global::System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    [DllImport("kernel32.dll")]
     internal static extern bool SetConsoleMode(nint hConsoleHandle, uint dwMode);
 
     static void Main(string[] args)
@@ -42,17 +44,17 @@ public class Program
         if (OperatingSystem.IsWindows())
             EnableVTMode();
 
-        builder.Services.Configure<Models.ServerSettings>(builder.Configuration.GetSection("ServerSettings"));
-        builder.Services.Configure<Models.BootSettings>(builder.Configuration.GetSection("BootSettings"));
-        builder.Services.Configure<Models.PathOverrides>(builder.Configuration.GetSection("PathOverrides"));
+        builder.Services.Configure<ServerSettings>(builder.Configuration.GetSection("ServerSettings"));
+        builder.Services.Configure<BootSettings>(builder.Configuration.GetSection("BootSettings"));
+        builder.Services.Configure<PathOverrides>(builder.Configuration.GetSection("PathOverrides"));
         builder.Services.AddSingleton<TftpServer>();
         builder.Services.AddSingleton<ProxyDhcpServer>();
-        builder.Services.AddHostedService<Services.CheckUpdateService>();
-        builder.Services.AddHostedService<Services.AutoIpxeConfigService>();
-        builder.Services.AddHostedService<Services.TftpServerService>();
-        builder.Services.AddHostedService<Services.ProxyDhcpServerService>();
+        builder.Services.AddHostedService<CheckUpdateService>();
+        builder.Services.AddHostedService<AutoIpxeConfigService>();
+        builder.Services.AddHostedService<TftpServerService>();
+        builder.Services.AddHostedService<ProxyDhcpServerService>();
 
-        var serverSettings = builder.Configuration.GetSection("ServerSettings").Get<Models.ServerSettings>()
+        var serverSettings = builder.Configuration.GetSection("ServerSettings").Get<ServerSettings>()
             ?? throw new InvalidOperationException("ServerSettings section is missing from configuration");
 
         var serverIp = serverSettings.ServerIP;
@@ -61,11 +63,11 @@ public class Program
         builder.WebHost.UseUrls($"http://{serverIp}:{httpPort}");
         builder.Logging.ClearProviders();
         builder.Logging.AddConsole(options => options.FormatterName = "noeventid")
-            .AddConsoleFormatter<Logging.NoEventIdConsoleFormatter, Microsoft.Extensions.Logging.Console.ConsoleFormatterOptions>();
+            .AddConsoleFormatter<NoEventIdConsoleFormatter, ConsoleFormatterOptions>();
 
         var app = builder.Build();
 
-        CenterText($"WPXE-Server (v{Models.ServerSettings.Version}) started.");
+        CenterText($"WPXE-Server (v{ServerSettings.Version}) started.");
         CenterText($"Server IP: {serverIp}");
         CenterText("Press CTRL + C to exit.");
         Console.WriteLine();
@@ -186,7 +188,7 @@ public class Program
             .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
             .Build();
 
-        var pathOverrides = configuration.GetSection("PathOverrides").Get<Models.PathOverrides>();
+        var pathOverrides = configuration.GetSection("PathOverrides").Get<PathOverrides>();
         if (!string.IsNullOrWhiteSpace(pathOverrides?.WebRootPath))
         {
             return pathOverrides.WebRootPath;
